@@ -1,4 +1,4 @@
-namespace BrineNex.Properties;
+namespace UltraHUD.Properties;
 
 [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
 [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "18.4.0.0")]
