@@ -46,6 +46,9 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         public double[] Data { get; init; } = Array.Empty<double>();
         public string Unit { get; init; } = "";
         public double ScrollFraction { get; init; }
+        public DateTime LastSampleUtc { get; init; }
+        public int SampleIntervalMs { get; init; }
+        public long SampleCursor { get; init; }
         public int[] HighlightedIndices { get; init; } = Array.Empty<int>();
         public string AggregationHint { get; init; } = "";
     }

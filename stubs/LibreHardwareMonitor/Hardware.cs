@@ -1,6 +1,25 @@
 // Stand-in for LibreHardwareMonitorLib (not served here): only the members UltraHUD calls.
-// Its Computer lists this machine's CPU from /proc and no other hardware; on Windows the real package takes its place.
+// On Windows the real package takes its place.
 namespace LibreHardwareMonitor.Hardware;
+
+public enum HardwareType
+{
+    Cpu,
+    GpuNvidia,
+    GpuAmd,
+    GpuIntel,
+    Memory
+}
+
+public enum SensorType
+{
+    Load,
+    Clock,
+    Temperature,
+    Power,
+    Fan,
+    SmallData
+}
 
 public interface IVisitor
 {
@@ -12,6 +31,8 @@ public interface IVisitor
 
 public interface IComputer
 {
+    IList<IHardware> Hardware { get; }
+    void Accept(IVisitor visitor);
     void Traverse(IVisitor visitor);
 }
 
@@ -21,6 +42,10 @@ public interface IParameter
 
 public interface IHardware
 {
+    string Name { get; }
+    HardwareType HardwareType { get; }
+    Identifier Identifier { get; }
+    ISensor[] Sensors { get; }
     IHardware[] SubHardware { get; }
     void Update();
     void Accept(IVisitor visitor);
@@ -28,4 +53,16 @@ public interface IHardware
 
 public interface ISensor
 {
+    string Name { get; }
+    SensorType SensorType { get; }
+    float? Value { get; }
+}
+
+public sealed class Identifier
+{
+    private readonly string _text;
+
+    public Identifier(params string[] parts) => _text = "/" + string.Join("/", parts);
+
+    public override string ToString() => _text;
 }
