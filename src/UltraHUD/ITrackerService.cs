@@ -8,7 +8,7 @@ namespace UltraHUD
     /// <summary>
     /// Inherits IDisposable, so whoever creates an implementation is responsible for disposing it.
     /// </summary>
-    public interface ITrackerService : IDisposable
+    public partial interface ITrackerService : IDisposable
     {
         SensorState Api { get; }
         /// <summary>
@@ -28,15 +28,12 @@ namespace UltraHUD
 
         void Start();
         void Stop();
-        void SetInterval(int intervalMs);
         void ConfigureGeneratedFrameHandling(bool includeGeneratedFrames);
-        void ConfigureSpikeDetection(bool isEnabled, double minimumSpikeMs, double relativeThresholdPercent);
         bool EnsurePresentMonRunning();
         void SetSensorTracked(string key, bool isTracked);
         void RefreshState();
         void SetPrimaryGpu(string gpuId);
         void SetPrimaryGpu(string gpuId, string gpuName);
-        UltraHUDTracker.MetricGraphSnapshot GetGraphSnapshot(string graphType, bool startAtZero = true);
         /// <summary>
         /// Default parameter values are baked into each call site at compile time, so changing them
         /// here reaches callers only once they are recompiled.

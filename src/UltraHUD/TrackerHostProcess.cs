@@ -10,7 +10,7 @@ using System.Windows;
 
 namespace UltraHUD;
 
-public sealed class TrackerHostProcess : IDisposable
+public sealed partial class TrackerHostProcess : IDisposable
 {
     public const int Port = 38771;
     private const string HostMutexName = @"Local\UltraHUDTrackerHost";
@@ -249,139 +249,6 @@ public sealed class TrackerHostProcess : IDisposable
         }
     }
 
-    private async Task RouteAsync(NetworkStream stream, string method, string path, string query, string body, CancellationToken cancellationToken)
-    {
-        if (string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase) && string.Equals(path, "/health", StringComparison.OrdinalIgnoreCase))
-        {
-            await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-            return;
-        }
-
-        if (string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase) && string.Equals(path, "/api/state", StringComparison.OrdinalIgnoreCase))
-        {
-            await WriteJsonAsync(stream, "200 OK", _latestState, cancellationToken).ConfigureAwait(false);
-            return;
-        }
-
-        if (!string.Equals(method, "POST", StringComparison.OrdinalIgnoreCase))
-        {
-            await WriteJsonAsync(stream, "405 Method Not Allowed", new { ok = false }, cancellationToken).ConfigureAwait(false);
-            return;
-        }
-
-        switch (path)
-        {
-            case "/api/command/start":
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.Start());
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.Update());
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/stop":
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.Stop());
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/set-interval":
-                try { Properties.Settings.Default.Reload(); } catch { }
-                int intervalMs = ParseQueryInt(query, "intervalMs") ?? ParseInt(body, "intervalMs", Properties.Settings.Default.TrackerUpdateIntervalMs);
-                intervalMs = Math.Clamp(intervalMs, 50, 1000);
-                Properties.Settings.Default.TrackerUpdateIntervalMs = intervalMs;
-                Properties.Settings.Default.Save();
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.SetInterval(intervalMs));
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/configure-generated-frames":
-                bool includeGeneratedFrames = ParseBool(body, "includeGeneratedFrames", false);
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.ConfigureGeneratedFrameHandling(includeGeneratedFrames));
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/configure-spike-detection":
-                bool spikeEnabled = ParseBool(body, "isEnabled", true);
-                double minimumSpikeMs = ParseDouble(body, "minimumSpikeMs", Properties.Settings.Default.SpikeThresholdMs);
-                double relativeThresholdPercent = ParseDouble(body, "relativeThresholdPercent", Properties.Settings.Default.SpikeRelativeThresholdPercent);
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.ConfigureSpikeDetection(spikeEnabled, minimumSpikeMs, relativeThresholdPercent));
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/ensure-presentmon":
-                bool ensured = await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.EnsurePresentMonRunning());
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new TrackerBooleanResponseDto { Value = ensured }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/set-primary-gpu":
-                if (string.IsNullOrWhiteSpace(body) || body.IndexOf("gpuId", StringComparison.OrdinalIgnoreCase) < 0)
-                {
-                    await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                    break;
-                }
-                string gpuId = ParseString(body, "gpuId") ?? "";
-                string gpuName = ParseString(body, "gpuName") ?? "";
-                UltraHUDTracker.ParsePrimaryGpuSetting(gpuId, out string presentMonId, out string displayName);
-                if (gpuId.Contains('\n'))
-                    gpuId = presentMonId;
-                if (string.IsNullOrWhiteSpace(gpuName))
-                    gpuName = displayName;
-                // Always update the running tracker — including when both
-                // gpuId and gpuName are empty (the "Auto" selection).
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    _tracker!.SetPrimaryGpu(gpuId, gpuName);
-                    if (_tracker.IsRunning)
-                        _tracker.Update();
-                });
-                try
-                {
-                    Properties.Settings.Default.Reload();
-                    Properties.Settings.Default.PrimaryGpuId =
-                        UltraHUDTracker.FormatPrimaryGpuSetting(gpuId, gpuName);
-                    Properties.Settings.Default.Save();
-                }
-                catch
-                {
-                }
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/set-sensor-tracked":
-                var key = ParseString(body, "key") ?? "";
-                var isTracked = ParseBool(body, "isTracked", true);
-                await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.SetSensorTracked(key, isTracked));
-                _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/sync-session":
-                var session = Deserialize<TrackerSessionSyncDto>(body);
-                if (session != null)
-                {
-                    await Application.Current.Dispatcher.InvokeAsync(() => ApplySessionSync(session));
-                    await Application.Current.Dispatcher.InvokeAsync(() => _tracker!.Update());
-                    _latestState = await Application.Current.Dispatcher.InvokeAsync(BuildStateSnapshot);
-                }
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                break;
-
-            case "/api/command/shutdown":
-                await WriteJsonAsync(stream, "200 OK", new { ok = true }, cancellationToken).ConfigureAwait(false);
-                _shutdownTcs.TrySetResult(true);
-                break;
-
-            default:
-                await WriteJsonAsync(stream, "404 Not Found", new { ok = false }, cancellationToken).ConfigureAwait(false);
-                break;
-        }
-    }
-
     private TrackerStateDto BuildStateSnapshot()
     {
         var state = new TrackerStateDto
@@ -389,8 +256,10 @@ public sealed class TrackerHostProcess : IDisposable
             StateVersion = ++_stateVersion,
             IsRunning = _tracker!.IsRunning,
             IsPresentMonRunning = _tracker.IsPresentMonRunning,
+            IsRecorderActive = _tracker.IsRecorderActive,
             CurrentIntervalMs = _tracker.CurrentIntervalMs,
             CurrentProcessName = _tracker.CurrentProcessName,
+            RecorderEndsAt = _tracker.RecorderEndsAt,
             Gpus = _tracker.Gpus.ToList(),
             PrimaryGpuId = _tracker.PrimaryGpuId,
             PrimaryGpuName = _tracker.PrimaryGpuName,
@@ -466,7 +335,7 @@ public sealed class TrackerHostProcess : IDisposable
     {
         try
         {
-            return JsonSerializer.Deserialize<T>(json);
+            return JsonSerializer.Deserialize<T>(json, JsonSerializerOptions.Web);
         }
         catch
         {
@@ -535,21 +404,6 @@ public sealed class TrackerHostProcess : IDisposable
         return fallback;
     }
 
-    private static double ParseDouble(string json, string propertyName, double fallback)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(json);
-            if (!document.RootElement.TryGetProperty(propertyName, out var property))
-                return fallback;
-            return property.GetDouble();
-        }
-        catch
-        {
-            return fallback;
-        }
-    }
-
     private static bool ParseBool(string json, string propertyName, bool fallback)
     {
         try
@@ -563,34 +417,5 @@ public sealed class TrackerHostProcess : IDisposable
         {
             return fallback;
         }
-    }
-
-    private static async Task<string> ReadBodyAsync(StreamReader reader, IReadOnlyDictionary<string, string> headers, CancellationToken cancellationToken)
-    {
-        if (!headers.TryGetValue("Content-Length", out var lengthText) || !int.TryParse(lengthText, out var contentLength) || contentLength <= 0)
-            return string.Empty;
-
-        var buffer = new char[contentLength];
-        var totalRead = 0;
-        while (totalRead < contentLength)
-        {
-            var read = await reader.ReadAsync(buffer.AsMemory(totalRead, contentLength - totalRead), cancellationToken).ConfigureAwait(false);
-            if (read <= 0)
-                break;
-            totalRead += read;
-        }
-
-        return new string(buffer, 0, totalRead);
-    }
-
-    private static async Task WriteJsonAsync(NetworkStream stream, string status, object payload, CancellationToken cancellationToken)
-    {
-        var body = JsonSerializer.SerializeToUtf8Bytes(payload);
-        var header = $"HTTP/1.1 {status}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n";
-        var headerBytes = Encoding.ASCII.GetBytes(header);
-
-        await stream.WriteAsync(headerBytes, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(body, cancellationToken).ConfigureAwait(false);
-        await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
     }
 }

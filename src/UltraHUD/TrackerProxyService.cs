@@ -17,7 +17,7 @@ using Color = System.Windows.Media.Color;
 
 namespace UltraHUD;
 
-public sealed class TrackerProxyService : ITrackerService, IDisposable
+public sealed partial class TrackerProxyService : ITrackerService, IDisposable
 {
     /// <summary>
     /// Fixed loopback port that the tracker host must also listen on.
@@ -32,11 +32,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
     private static bool _hostStartInProgress;
     private static readonly TimeSpan HostStartCooldown = TimeSpan.FromSeconds(4);
 
-    private readonly HttpClient _httpClient = new()
-    {
-        BaseAddress = BaseUri,
-        Timeout = TimeSpan.FromSeconds(2)
-    };
     private readonly Dictionary<string, UltraHUDTracker.MetricGraphSnapshot> _graphs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Timer _pollTimer;
 
@@ -54,7 +49,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
     private string _activeGpuId = "";
     private TrackerDiagnosticsDto _lastHostDiagnostics = new();
 
-    public int CurrentIntervalMs { get; private set; } = Math.Clamp(Properties.Settings.Default.TrackerUpdateIntervalMs, 50, 1000);
     public string CurrentProcessName { get; private set; } = "";
 
     public TrackerProxyService()
@@ -89,18 +83,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
     public void Stop()
     {
         SendCommand("api/command/stop", new { }, refreshState: true);
-    }
-
-    public void SetInterval(int intervalMs)
-    {
-        // For example, 10 becomes 50 and 5000 becomes 1000.
-        var clamped = Math.Clamp(intervalMs, 50, 1000);
-        CurrentIntervalMs = clamped;
-        UpdatePollTimerInterval(clamped);
-        Properties.Settings.Default.TrackerUpdateIntervalMs = clamped;
-        Properties.Settings.Default.Save();
-        // The interval is sent both in the query string and in the body.
-        SendCommand($"api/command/set-interval?intervalMs={clamped}", new { intervalMs = clamped }, refreshState: true);
     }
 
     public void ConfigureGeneratedFrameHandling(bool includeGeneratedFrames)
@@ -207,25 +189,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
         SyncSessionIfNeeded(force: true);
     }
 
-    public void Dispose()
-    {
-        // The timer is disposed first so no new polls begin. Shutdown failures are swallowed so
-        // the HttpClient is still disposed.
-        if (_disposed)
-            return;
-
-        _disposed = true;
-        _pollTimer.Dispose();
-        try
-        {
-            ShutdownHostIfAvailable();
-        }
-        catch
-        {
-        }
-        _httpClient.Dispose();
-    }
-
     private async Task PollAsync()
     {
         if (_disposed)
@@ -286,9 +249,11 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
 
         IsRunning = state.IsRunning;
         IsPresentMonRunning = state.IsPresentMonRunning;
+        IsRecorderActive = state.IsRecorderActive;
         // A host interval of 0 keeps the current value. The result is always within 50 to 1000 ms.
         CurrentIntervalMs = Math.Clamp(state.CurrentIntervalMs > 0 ? state.CurrentIntervalMs : CurrentIntervalMs, 50, 1000);
         CurrentProcessName = state.CurrentProcessName ?? "";
+        RecorderEndsAt = state.RecorderEndsAt;
         _gpus = state.Gpus ?? [];
         _primaryGpuId = state.PrimaryGpuId ?? "";
         _primaryGpuName = state.PrimaryGpuName ?? "";
@@ -356,12 +321,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
         return $"{ageMs:0} ms ago";
     }
 
-    private void UpdatePollTimerInterval(int intervalMs)
-    {
-        var interval = TimeSpan.FromMilliseconds(GetEffectivePollIntervalMs(intervalMs));
-        _pollTimer.Change(interval, interval);
-    }
-
     private static int GetEffectivePollIntervalMs(int intervalMs)
     {
         // The requested interval is ignored and the client always polls every 16 ms, about 60
@@ -396,107 +355,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
         }
     }
 
-    private T? SendCommandAndRead<T>(string path, object payload, bool refreshState = false)
-    {
-        try
-        {
-            if (_disposed || App.IsShuttingDown)
-                return default;
-
-            if (!EnsureHostAvailable())
-                return default;
-
-            SyncSessionIfNeeded();
-            using var response = _httpClient.PostAsJsonAsync(path, payload).GetAwaiter().GetResult();
-            response.EnsureSuccessStatusCode();
-            var result = response.Content.ReadFromJsonAsync<T>(JsonOptions).GetAwaiter().GetResult();
-            if (refreshState)
-                TryRefreshStateSync();
-
-            return result;
-        }
-        catch
-        {
-            _hostKnownUnavailable = true;
-            return default;
-        }
-    }
-
-    private bool EnsureHostAvailable()
-    {
-        if (_disposed || App.IsShuttingDown)
-            return false;
-
-        if (IsHostHealthy())
-            return true;
-
-        var exePath = Environment.ProcessPath;
-        if (string.IsNullOrWhiteSpace(exePath))
-            return false;
-
-        var shouldLaunch = false;
-        // The lock and its fields are static, so every instance in the process shares one launch
-        // attempt. Health is checked again inside the lock because another caller may have started
-        // the host while this one waited.
-        lock (HostStartSync)
-        {
-            if (IsHostHealthy())
-                return true;
-
-            var now = DateTime.UtcNow;
-            // While another caller is launching, wait up to 3 s. Within 4 s of the last attempt,
-            // wait up to 2 s instead of launching again. Both waits run while holding the lock, so
-            // other callers block behind them.
-            if (_hostStartInProgress)
-                return WaitForHostReady(TimeSpan.FromSeconds(3));
-
-            if (now - _lastHostStartAttemptUtc < HostStartCooldown)
-                return WaitForHostReady(TimeSpan.FromSeconds(2));
-
-            // Claim the launch and stamp the time before leaving the lock, so the process start
-            // and the 5 s wait happen outside it.
-            _hostStartInProgress = true;
-            _lastHostStartAttemptUtc = now;
-            shouldLaunch = true;
-        }
-
-        try
-        {
-            if (shouldLaunch)
-            {
-                // Relaunches this same executable in host mode and passes this process's id. With
-                // UseShellExecute, the hidden window comes from WindowStyle; CreateNoWindow
-                // applies only without shell execute.
-                Process.Start(new ProcessStartInfo
-                {
-                    FileName = exePath,
-                    Arguments = $"--tracker-host --parent-pid {Environment.ProcessId}",
-                    UseShellExecute = true,
-                    CreateNoWindow = true,
-                    WindowStyle = ProcessWindowStyle.Hidden
-                });
-            }
-        }
-        catch
-        {
-            lock (HostStartSync)
-            {
-                _hostStartInProgress = false;
-            }
-            return false;
-        }
-
-        // The in-progress flag is cleared whether or not the host came up, so the next attempt is
-        // governed only by the 4 s cooldown.
-        var ready = WaitForHostReady(TimeSpan.FromSeconds(5));
-        lock (HostStartSync)
-        {
-            _hostStartInProgress = false;
-        }
-
-        return ready;
-    }
-
     private bool WaitForHostReady(TimeSpan timeout)
     {
         var deadline = DateTime.UtcNow.Add(timeout);
@@ -523,45 +381,6 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
         catch
         {
             return false;
-        }
-    }
-
-    private void ShutdownHostIfAvailable()
-    {
-        if (!IsHostHealthy())
-            return;
-
-        using var request = new HttpRequestMessage(HttpMethod.Post, "api/command/shutdown")
-        {
-            Content = JsonContent.Create(new { })
-        };
-        using var response = _httpClient.Send(request);
-        // Only a 200 reply marks the host as gone; any other status leaves the flag unchanged.
-        if (response.StatusCode == HttpStatusCode.OK)
-            _hostKnownUnavailable = true;
-    }
-
-    private void TryRefreshStateSync()
-    {
-        try
-        {
-            if (_disposed || App.IsShuttingDown)
-                return;
-
-            if (!IsHostHealthy())
-                return;
-
-            var state = _httpClient.GetFromJsonAsync<TrackerStateDto>("api/state", JsonOptions).GetAwaiter().GetResult();
-            if (state is null)
-                return;
-
-            ApplyState(state);
-            // Set only after the state has been applied without throwing.
-            _hostKnownUnavailable = false;
-        }
-        catch
-        {
-            _hostKnownUnavailable = true;
         }
     }
 
@@ -624,7 +443,7 @@ public sealed class TrackerProxyService : ITrackerService, IDisposable
     }
 }
 
-public sealed class TrackerStateDto
+public sealed partial class TrackerStateDto
 {
     public bool IsRunning { get; set; }
     /// <summary>
