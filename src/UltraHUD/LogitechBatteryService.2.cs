@@ -8,17 +8,12 @@ using System.Threading.Tasks;
 
 namespace UltraHUD;
 
-public class LogitechBatteryService
+public partial class LogitechBatteryService
 {
-    private ClientWebSocket? _ws;
-    private readonly Dictionary<string, string> _deviceNames = new();
-        
-    public event Action<string, string, int, bool>? OnBatteryUpdate;
-    public event Action? OnDisconnected;
-    public event Action<HashSet<string>>? OnDevicePresenceChanged;
-
     public async Task StartAsync()
     {
+        // Never exits. A failed connect, a close frame or a receive error all end up in the
+        // disconnect notice and a 3-second wait before the next attempt.
         while (true)
         {
             try
@@ -59,11 +54,6 @@ public class LogitechBatteryService
             OnDisconnected?.Invoke();
             await Task.Delay(3000);
         }
-    }
-
-    private async Task LoadDevicesAsync()
-    {
-        await SendAsync(new { msgId = "", verb = "GET", path = "/devices/list" });
     }
 
     private async Task SendAsync(object obj)
@@ -186,30 +176,5 @@ public class LogitechBatteryService
         // This is raised even when the set is empty, so listeners can clear devices that have gone
         // away.
         OnDevicePresenceChanged?.Invoke(presentIds);
-    }
-
-    private void ParseBattery(JsonElement payload)
-    {
-        try
-        {
-            string deviceId = payload.GetProperty("deviceId").GetString() ?? "unknown";
-            int level = payload.GetProperty("percentage").GetInt32();
-            bool isCharging = payload.GetProperty("charging").GetBoolean();
-            string name = _deviceNames.TryGetValue(deviceId, out var n) ? n : deviceId;
-            System.Diagnostics.Debug.WriteLine($"Battery update: {name} ({deviceId}) = {level}%");
-            OnBatteryUpdate?.Invoke(deviceId, name, level, isCharging);
-        }
-        catch { }
-    }
-
-    private async Task PollBatteryLoop()
-    {
-        while (_ws != null && _ws.State == WebSocketState.Open)
-        {
-            try { await LoadDevicesAsync(); }
-            catch { }
-            // With a 10 s poll, battery levels refresh at least every 10 s while connected.
-            await Task.Delay(10000);
-        }
     }
 }

@@ -74,39 +74,6 @@ namespace UltraHUD
 
             ApplySensorPanelRefreshChange();
         }
-        /// <summary>
-        /// Shares _refreshQueued with QueueFullRefresh, so a settings change and a tracker update
-        /// never queue two full refreshes at once.
-        /// </summary>
-        private void ApplySensorPanelRefreshChange()
-        {
-            // Force the next tracker update to use the new sender cadence immediately.
-            _lastPanelRefreshUtc = DateTime.MinValue;
-
-            if (_refreshQueued)
-                return;
-
-            _refreshQueued = true;
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                _refreshQueued = false;
-                ApplyLicenseMode();
-                RefreshUiFromTracker();
-            }), DispatcherPriority.Background);
-        }
-        private void Tracker_Updated()
-        {
-            // A full refresh runs only once the panel interval has passed since the last one.
-            // Tracker updates in between refresh just the graphs.
-            var fullRefreshInterval = TimeSpan.FromMilliseconds(GetSensorPanelRefreshIntervalMs());
-            if ((DateTime.UtcNow - _lastPanelRefreshUtc) >= fullRefreshInterval)
-            {
-                QueueFullRefresh();
-                return;
-            }
-
-            QueueGraphRefresh();
-        }
         private void QueueFullRefresh()
         {
             // While one full refresh waits on the dispatcher, further requests are dropped. The
@@ -135,6 +102,7 @@ namespace UltraHUD
                 return;
 
             var graphInterval = TimeSpan.FromMilliseconds(GetGraphRefreshIntervalMs());
+            // Graphs are redrawn at most every 50–100 ms, however often the tracker fires.
             // The throttle measures from the last graph render, whether it came from here or from
             // a full refresh.
             if ((DateTime.UtcNow - _lastGraphRefreshUtc) < graphInterval)
@@ -186,7 +154,7 @@ namespace UltraHUD
 
             if (FindName("FtGraph") is Canvas ftGraph)
             {
-                var ftSnapshot = _tracker.GetGraphSnapshot("ft", showBenchmarkPeaks: true);
+                var ftSnapshot = _tracker.GetGraphSnapshot("ft", startAtZero: true);
                 // The spike target is game spikes plus system spikes, with a missing reading
                 // counted as 0 and a negative sum floored at 0 before truncating. Example: 2.0 +
                 // 1.7 = 3.7 gives 3.
@@ -215,7 +183,7 @@ namespace UltraHUD
             {
                 UltraHUDTracker.RenderGraphSnapshotVector(
                     fpsGraph,
-                    _tracker.GetGraphSnapshot("fps", showBenchmarkPeaks: true),
+                    _tracker.GetGraphSnapshot("fps", startAtZero: true),
                     Color.FromArgb(140, 255, 180, 0),
                     onScreenshot: null,
                     folder: null,
@@ -280,98 +248,6 @@ namespace UltraHUD
             };
         }
 
-        private static void RenderForcedFtPeakMarker(Canvas canvas, UltraHUDTracker.MetricGraphSnapshot snapshot)
-        {
-            if (snapshot.Data.Length == 0)
-            {
-                ClearForcedFtPeakMarker(canvas);
-                return;
-            }
-
-            // ActualWidth is 0 before the first layout pass, so the declared Width is used then.
-            // An unset Width is NaN, which passes the <= 0 test below; the NaN check after the
-            // projection catches that case.
-            var canvasWidth = canvas.ActualWidth > 0 ? canvas.ActualWidth : canvas.Width;
-            var canvasHeight = canvas.ActualHeight > 0 ? canvas.ActualHeight : canvas.Height;
-            if (canvasWidth <= 0 || canvasHeight <= 0)
-            {
-                ClearForcedFtPeakMarker(canvas);
-                return;
-            }
-
-            var peakIndex = 0;
-            var peakValue = snapshot.Data[0];
-            // The strict comparison keeps the first index when values tie.
-            for (var i = 1; i < snapshot.Data.Length; i++)
-            {
-                if (snapshot.Data[i] <= peakValue)
-                    continue;
-
-                peakValue = snapshot.Data[i];
-                peakIndex = i;
-            }
-
-            var min = snapshot.Min;
-            var max = snapshot.Max;
-            var range = max - min;
-            // A flat or inverted range is treated as 1 to avoid dividing by zero.
-            if (range <= 0)
-                range = 1;
-
-            // The x position is shifted left by up to 0.98 of one sample step to follow the
-            // graph's scroll offset. Example: 101 samples on a 201 px canvas, peak at index 50,
-            // shift 0.5 gives (49.5 / 100) * 200 = 99.
-            var fractionalShift = Math.Clamp(snapshot.ScrollFraction, 0, 0.98);
-            var x = ((peakIndex - fractionalShift) / Math.Max(1, snapshot.Data.Length - 1)) * (canvasWidth - 1);
-            // Values outside Min..Max pin to the top or bottom edge, and y = 0 is the top.
-            var normalized = Math.Clamp((peakValue - min) / range, 0, 1);
-            var y = (1.0 - normalized) * (canvasHeight - 1);
-            if (double.IsNaN(x) || double.IsInfinity(x) || double.IsNaN(y) || double.IsInfinity(y))
-            {
-                ClearForcedFtPeakMarker(canvas);
-                return;
-            }
-
-            var line = GetOrCreateForcedFtLine(canvas);
-            line.X1 = x;
-            line.X2 = x;
-            line.Y1 = 0;
-            line.Y2 = canvasHeight - 1;
-            line.Visibility = Visibility.Visible;
-
-            var dot = GetOrCreateForcedFtDot(canvas);
-            var dotRadius = dot.Width / 2.0;
-            Canvas.SetLeft(dot, x - dotRadius);
-            Canvas.SetTop(dot, y - dotRadius);
-            dot.Visibility = Visibility.Visible;
-
-            var label = GetOrCreateForcedFtLabel(canvas);
-            label.Text = $"{peakValue:0.0}";
-            // The label is kept inside the canvas on the assumption that it is about 42 px wide,
-            // and 18 px above the dot but never above the top edge.
-            Canvas.SetLeft(label, Math.Clamp(x + 4, 0, Math.Max(0, canvasWidth - 42)));
-            Canvas.SetTop(label, Math.Max(0, y - 18));
-            label.Visibility = Visibility.Visible;
-        }
-
-        /// <summary>
-        /// The elements are hidden rather than removed, so the next render reuses them.
-        /// </summary>
-        private static void ClearForcedFtPeakMarker(Canvas canvas)
-        {
-            var existingLine = FindTaggedChild<Line>(canvas, FtDebugMarkerLineTag);
-            if (existingLine != null)
-                existingLine.Visibility = Visibility.Collapsed;
-
-            var existingDot = FindTaggedChild<Ellipse>(canvas, FtDebugMarkerDotTag);
-            if (existingDot != null)
-                existingDot.Visibility = Visibility.Collapsed;
-
-            var existingLabel = FindTaggedChild<TextBlock>(canvas, FtDebugMarkerLabelTag);
-            if (existingLabel != null)
-                existingLabel.Visibility = Visibility.Collapsed;
-        }
-
         /// <summary>
         /// The tag lets the element be found among the canvas children, so it is created once and
         /// reused.
@@ -390,6 +266,8 @@ namespace UltraHUD
                 IsHitTestVisible = false,
                 SnapsToDevicePixels = true
             };
+            // Z-indexes 2000–2002 keep the marker above the graph drawing; the fixed line at 3000
+            // sits above all of them.
             Panel.SetZIndex(line, 2000);
             canvas.Children.Add(line);
             return line;
@@ -437,11 +315,10 @@ namespace UltraHUD
             return label;
         }
 
-        private static T? FindTaggedChild<T>(Canvas canvas, string tag) where T : FrameworkElement
-        {
-            return canvas.Children.OfType<T>().FirstOrDefault(child => string.Equals(child.Tag as string, tag, StringComparison.Ordinal));
-        }
-
+        /// <summary>
+        /// Draws a magenta line fixed at x = 20 over the whole canvas height; it is skipped while
+        /// the canvas has no size.
+        /// </summary>
         private static void RenderFixedFtDebugLine(Canvas canvas)
         {
             var canvasWidth = canvas.ActualWidth > 0 ? canvas.ActualWidth : canvas.Width;
@@ -471,31 +348,6 @@ namespace UltraHUD
             existing.Visibility = Visibility.Visible;
         }
 
-        private static int GetSensorPanelRefreshIntervalMs()
-        {
-            // Clamp so the app remains responsive if settings are manually edited.
-            return Math.Clamp(Settings.Default.SensorPanelRefreshIntervalMs, 50, 1000);
-        }
-
-        /// <summary>
-        /// 16 ms caps graph redraws at roughly 60 per second.
-        /// </summary>
-        private static int GetGraphRefreshIntervalMs()
-        {
-            // Keep graphs on their own cadence so the fast sender doesn't disable
-            // the existing throttling or cause delayed visual corrections.
-            return 16;
-        }
-        private void SyncDisplayStateFromTracker()
-        {
-            var items = _tracker.Api.SnapshotItems();
-            _displayState.EnsureKeys(items.Select(item => item.Key));
-            foreach (var item in items)
-            {
-                _displayState.SetTracked(item.Key, item.IsTracked);
-                _displayState.Upsert(item.Key, item.Label, item.Value, item.Unit, item.ValueText);
-            }
-        }
         private void MainWindow_SourceInitialized(object? sender, EventArgs e)
         {
             RestorePinnedPosition();
@@ -527,57 +379,9 @@ namespace UltraHUD
 
             MoveToSafeDefaultPosition();
         }
-        private void MoveToSafeDefaultPosition()
-        {
-            // With no primary screen the position is left unchanged.
-            var screen = System.Windows.Forms.Screen.PrimaryScreen;
-            if (screen == null)
-                return;
-
-            var workingArea = screen.WorkingArea;
-            WindowStartupLocation = WindowStartupLocation.Manual;
-            Left = workingArea.Left + 20;
-            Top = workingArea.Top + 20;
-        }
-        private static bool IsRectVisibleOnAnyScreen(Rect rect)
-        {
-            foreach (var screen in System.Windows.Forms.Screen.AllScreens)
-            {
-                var area = screen.WorkingArea;
-                var screenRect = new Rect(area.Left, area.Top, area.Width, area.Height);
-                var intersection = Rect.Intersect(rect, screenRect);
-                // More than 50 px of overlap in both directions is required, so a window with only
-                // a sliver on screen counts as off screen.
-                if (!intersection.IsEmpty && intersection.Width > 50 && intersection.Height > 50)
-                    return true;
-            }
-
-            return false;
-        }
         private bool HasPremium()
         {
             return LicenseHelper.HasPremium(Session.License, Session.LicenseValidUntil);
-        }
-        private void ApplyLicenseMode()
-        {
-            var hasPremium = HasPremium();
-            // Acts only on a change. The field starts false, so for a non-premium session the
-            // first call changes nothing.
-            if (_lastPremiumState == hasPremium)
-                return;
-
-            _lastPremiumState = hasPremium;
-            // Forces the next tracker update to take the full-refresh path.
-            _lastPanelRefreshUtc = DateTime.MinValue;
-
-            if (FindName("FtRow") is FrameworkElement ftRow)
-                ftRow.Visibility = hasPremium ? Visibility.Visible : Visibility.Collapsed;
-
-            if (FindName("GpuFtRow") is FrameworkElement gpuFtRow)
-                gpuFtRow.Visibility = hasPremium ? Visibility.Visible : Visibility.Collapsed;
-
-            if (FindName("WaitFtRow") is FrameworkElement waitFtRow)
-                waitFtRow.Visibility = hasPremium ? Visibility.Visible : Visibility.Collapsed;
         }
         protected override void OnClosing(CancelEventArgs e)
         {
@@ -592,13 +396,6 @@ namespace UltraHUD
             catch { }
 
             base.OnClosing(e);
-        }
-        protected override void OnClosed(EventArgs e)
-        {
-            // Unsubscribing stops the tracker and settings from calling into a closed window.
-            base.OnClosed(e);
-            _tracker.Updated -= Tracker_Updated;
-            Settings.Default.PropertyChanged -= Settings_PropertyChanged;
         }
         private void Close_Click(object sender, RoutedEventArgs e)
         {
@@ -633,29 +430,6 @@ namespace UltraHUD
         {
             if (FindName("PositionLockButton") is Button button)
                 button.Content = _positionLocked ? "Pinned: On" : "Pinned: Off";
-        }
-        private void SnapToEdges()
-        {
-            // The monitor is picked by the window's centre point.
-            var centerX = Left + Width / 2;
-            var centerY = Top + Height / 2;
-
-            var screen = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)centerX, (int)centerY));
-            var workingArea = screen.WorkingArea;
-
-            if (Math.Abs(Left - workingArea.Left) <= SnapDistance)
-                Left = workingArea.Left;
-
-            if (Math.Abs(Top - workingArea.Top) <= SnapDistance)
-                Top = workingArea.Top;
-
-            // The right and bottom checks run after left and top, so when a window is within
-            // SnapDistance of both opposite edges, right or bottom wins.
-            if (Math.Abs((Left + Width) - workingArea.Right) <= SnapDistance)
-                Left = workingArea.Right - Width;
-
-            if (Math.Abs((Top + Height) - workingArea.Bottom) <= SnapDistance)
-                Top = workingArea.Bottom - Height;
         }
     }
 }
