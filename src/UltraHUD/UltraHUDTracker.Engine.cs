@@ -8,7 +8,7 @@ public sealed partial class UltraHUDTracker
 
     private readonly System.Threading.Timer _sensorSnapshotTimer = new(_ => { });
     private readonly ManualResetEventSlim _pendingSpikeScreenshotReady = new();
-    private readonly IDisposable _frameReader = new MemoryStream();
+    private readonly IDisposable _frameReader = new System.IO.MemoryStream();
     private readonly Computer _computer = new();
     private readonly Dictionary<string, DiskCounterSet> _diskCounters = new();
     private readonly Dictionary<string, System.Diagnostics.PerformanceCounter> _gpuEngineCounters = new();
