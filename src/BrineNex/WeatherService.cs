@@ -105,7 +105,7 @@ public sealed class WeatherService : IDisposable
             snapshot.DisplayName = resolvedName;
 
             string url =
-                $"https://api.open-meteo.com/v1/forecast?latitude={latitude.ToString(CultureInfo.InvariantCulture)}&longitude={longitude.ToString(CultureInfo.InvariantCulture)}&current=temperature_2m,relative_humidity_2m,weather_code,wind_speed_10m,is_day&temperature_unit=celsius&wind_speed_unit=kmh&timezone=auto";
+                $"{UltraHUD.Properties.Settings.Default.WeatherForecastUrl}?latitude={latitude.ToString(CultureInfo.InvariantCulture)}&longitude={longitude.ToString(CultureInfo.InvariantCulture)}&current=temperature_2m,relative_humidity_2m,weather_code,wind_speed_10m,is_day&temperature_unit=celsius&wind_speed_unit=kmh&timezone=auto";
 
             using HttpResponseMessage response = await Client.GetAsync(url).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
@@ -140,7 +140,7 @@ public sealed class WeatherService : IDisposable
         }
 
         string geocodeUrl =
-            $"https://geocoding-api.open-meteo.com/v1/search?name={Uri.EscapeDataString(query)}&count=1&language=en&format=json";
+            $"{UltraHUD.Properties.Settings.Default.WeatherGeocodingUrl}?name={Uri.EscapeDataString(query)}&count=1&language=en&format=json";
 
         using HttpResponseMessage response = await Client.GetAsync(geocodeUrl).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

@@ -16,6 +16,36 @@ internal sealed class Settings : global::System.Configuration.ApplicationSetting
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Configuration.UserScopedSettingAttribute()]
+    [global::System.Configuration.DefaultSettingValueAttribute("https://api.open-meteo.com/v1/forecast")]
+    public string WeatherForecastUrl
+    {
+        get
+        {
+            return ((string)(this["WeatherForecastUrl"]));
+        }
+        set
+        {
+            this["WeatherForecastUrl"] = value;
+        }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Configuration.UserScopedSettingAttribute()]
+    [global::System.Configuration.DefaultSettingValueAttribute("https://geocoding-api.open-meteo.com/v1/search")]
+    public string WeatherGeocodingUrl
+    {
+        get
+        {
+            return ((string)(this["WeatherGeocodingUrl"]));
+        }
+        set
+        {
+            this["WeatherGeocodingUrl"] = value;
+        }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Configuration.UserScopedSettingAttribute()]
     [global::System.Configuration.DefaultSettingValueAttribute("100")]
     public double WindowLeft
     {
