@@ -99,88 +99,12 @@ namespace UltraHUD
             return true;
         }
 
-        private void LayoutBuilderWindow_Loaded(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                FontFamilyBox.ItemsSource = Fonts.SystemFontFamilies.Select(f => f.Source).OrderBy(name => name).ToList();
-                BindingKeyBox.DisplayMemberPath = "Label";
-                BindingKeyBox.SelectedValuePath = "Key";
-                PopulateBindingOptions(null);
-
-                _tracker.Updated += Tracker_Updated;
-                AppServices.Weather.Updated += Weather_Updated;
-                _previewRefreshTimer.Start();
-
-                // Mouse-move mode always starts off, whatever the menu item's prior state.
-                var mouseMenuItem = GetMouseMoveMenuItem();
-                if (mouseMenuItem is not null)
-                {
-                    mouseMenuItem.IsChecked = false;
-                }
-                _mouseMoveEnabled = false;
-
-                if (WidgetTypeBox.Items.Count > 0)
-                {
-                    WidgetTypeBox.SelectedIndex = 0;
-                }
-
-                LoadTemplateIntoUi();
-                PopulateSavedLayouts();
-                RenderPreview();
-                UpdatePreviewZoom();
-                // The clean baseline is taken after the UI has loaded, so any normalization done
-                // while filling the controls is not reported as unsaved.
-                MarkCurrentStateAsClean();
-                StatusText.Text = "Current layout: " + GetCurrentLayoutLabel();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.ToString(), "Layout Builder Load Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                // Closing here still runs the unsaved-changes prompt, but nothing is dirty yet, so
-                // the window closes without asking.
-                Close();
-            }
-        }
-
-        /// <summary>
-        /// Unsubscribing also runs when Loaded failed before subscribing; removing a handler that
-        /// was never added is a no-op.
-        /// </summary>
-        private void LayoutBuilderWindow_Closed(object? sender, EventArgs e)
-        {
-            _tracker.Updated -= Tracker_Updated;
-            AppServices.Weather.Updated -= Weather_Updated;
-            _previewRefreshTimer.Stop();
-            // An empty current path is written too, clearing the remembered layout.
-            SaveLastBuilderLayoutPath();
-        }
-
         private void LayoutBuilderWindow_Closing(object? sender, CancelEventArgs e)
         {
             if (!PromptToSaveIfNeeded("before closing the editor"))
             {
                 e.Cancel = true;
             }
-        }
-
-        private void Tracker_Updated()
-        {
-            // Updates that arrive during a drag or resize are dropped, not queued; only a request
-            // flagged before the drag began survives until it ends.
-            if (IsPointerEditingWidget())
-            {
-                return;
-            }
-
-            if (!UsesLiveTrackerPreview())
-            {
-                return;
-            }
-
-            // RequestPreviewRefresh only sets a flag, so any number of updates between timer ticks
-            // collapse into one render at most every 250 ms.
-            Dispatcher.BeginInvoke(new Action(RequestPreviewRefresh), DispatcherPriority.Background);
         }
 
         private void Weather_Updated()
@@ -289,16 +213,6 @@ namespace UltraHUD
             Settings.Default.Save();
         }
 
-        private void MarkCurrentStateAsClean()
-        {
-            _lastSavedTemplatePath = NormalizeTemplatePathForComparison(_currentTemplatePath);
-            // Both the baseline and later checks serialize with the same options, so their JSON
-            // strings are comparable.
-            _lastSavedTemplateJson = JsonSerializer.Serialize(_template, SnapshotJsonOptions);
-            _hasUnsavedChanges = false;
-            UpdateWindowTitle();
-        }
-
         private void RefreshDirtyState()
         {
             var currentPath = NormalizeTemplatePathForComparison(_currentTemplatePath);
@@ -351,31 +265,6 @@ namespace UltraHUD
             return string.IsNullOrWhiteSpace(_currentTemplatePath);
         }
 
-        private bool PromptToSaveIfNeeded(string actionDescription)
-        {
-            if (!_hasUnsavedChanges)
-            {
-                return true;
-            }
-
-            var layoutLabel = GetCurrentLayoutLabel();
-            var result = MessageBox.Show(
-                this,
-                $"Save changes to '{layoutLabel}' {actionDescription}?",
-                "Unsaved layout changes",
-                MessageBoxButton.YesNoCancel,
-                MessageBoxImage.Question);
-
-            // Yes proceeds only if the save succeeds, so cancelling the Save As prompt also
-            // cancels the action; Cancel or dismissing the box returns false.
-            return result switch
-            {
-                MessageBoxResult.Yes => SaveCurrentLayout(showStatusMessage: false),
-                MessageBoxResult.No => true,
-                _ => false
-            };
-        }
-
         private bool SaveCurrentLayout(bool showStatusMessage = true)
         {
             // Pending field edits are pushed into the template first so the save includes them;
@@ -401,78 +290,6 @@ namespace UltraHUD
             }
 
             return true;
-        }
-
-        private bool SaveLayoutAs(bool showStatusMessage = true)
-        {
-            ApplyCanvasFieldsFromUi(recordUndo: false);
-            ApplySelectedWidgetFieldsFromUi(recordUndo: false);
-
-            var suggestedName = !string.IsNullOrWhiteSpace(_template.Name)
-                ? _template.Name.Trim()
-                : GetCurrentLayoutLabel();
-
-            // The loop repeats until a usable, unused name is given or the prompt is cancelled;
-            // suggestedName carries the user's last input into the next prompt.
-            while (true)
-            {
-                var requestedName = PromptForLayoutName("Save layout as", "Enter the name for the new layout package.", suggestedName);
-                if (requestedName is null)
-                {
-                    if (showStatusMessage)
-                    {
-                        StatusText.Text = "Save as canceled.";
-                    }
-                    return false;
-                }
-
-                var safeName = MakeSafeFileName(requestedName);
-                if (string.IsNullOrWhiteSpace(safeName))
-                {
-                    MessageBox.Show(this, "Please enter a valid layout name.", "Save layout as", MessageBoxButton.OK, MessageBoxImage.Information);
-                    suggestedName = requestedName;
-                    continue;
-                }
-
-                // Each layout is a package folder holding a JSON file of the same name, e.g. safe
-                // name "Rack" gives LayoutDirectory/Rack/Rack.json.
-                var targetPath = Path.Combine(LayoutTemplateStore.LayoutDirectory, safeName, safeName + ".json");
-                var isCurrentPath = !string.IsNullOrWhiteSpace(_currentTemplatePath)
-                    && string.Equals(
-                        LayoutTemplateStore.NormalizePath(_currentTemplatePath),
-                        LayoutTemplateStore.NormalizePath(targetPath),
-                        StringComparison.OrdinalIgnoreCase);
-
-                // Saving onto the layout's own current package is allowed; any other existing
-                // package name is refused rather than overwritten.
-                if (!isCurrentPath && File.Exists(targetPath))
-                {
-                    MessageBox.Show(this, $"A layout named '{safeName}' already exists.", "Save layout as", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    suggestedName = requestedName;
-                    continue;
-                }
-
-                // The stored name is the user's trimmed text, not the file-safe name, so the two
-                // can differ.
-                _template.Name = requestedName.Trim();
-                // The flag is raised only around this write, so code that checks it treats the
-                // name-box change as a UI load and not as a user edit.
-                _loadingUi = true;
-                TemplateNameBox.Text = _template.Name;
-                _loadingUi = false;
-
-                _currentTemplatePath = LayoutTemplateStore.Save(targetPath, _template);
-                SaveLastBuilderLayoutPath();
-                PopulateSavedLayouts();
-                MarkCurrentStateAsClean();
-
-                if (showStatusMessage)
-                {
-                    StatusText.Text = "Saved layout as " + LayoutTemplateStore.GetPackageDirectory(_currentTemplatePath);
-                }
-
-                return true;
-            }
         }
     }
 }
