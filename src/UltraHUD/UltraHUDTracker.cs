@@ -116,6 +116,8 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
     public void Dispose()
     {
         Stop();
+        StopRecorder();
+        try { _sampleTimer.Dispose(); } catch { }
         try { _sensorSnapshotTimer.Dispose(); } catch { }
         try { _pendingSpikeScreenshotReady.Dispose(); } catch { }
         try { _frameReader.Dispose(); } catch { }

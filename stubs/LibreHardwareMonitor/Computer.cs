@@ -9,7 +9,7 @@ public class Computer : IComputer
 
     public bool IsCpuEnabled { get; set; }
     public bool IsGpuEnabled { get; set; }
-    public bool IsMemoryEnabled { get; set; }
+    public bool IsMotherboardEnabled { get; set; }
 
     public IList<IHardware> Hardware => _hardware;
 

@@ -8,7 +8,7 @@ public enum HardwareType
     GpuNvidia,
     GpuAmd,
     GpuIntel,
-    Memory
+    Motherboard
 }
 
 public enum SensorType
