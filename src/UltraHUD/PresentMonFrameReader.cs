@@ -11,9 +11,7 @@ namespace UltraHUD;
 /// </summary>
 public sealed class FrameData
 {
-    public DateTime ReceivedUtc { get; init; }
     public string ProcessName { get; init; } = "";
-    public int ProcessId { get; init; }
     public double FrameTimeMs { get; init; }
     public double? GpuTimeMs { get; init; }
     public double? CpuBusyMs { get; init; }
@@ -33,7 +31,6 @@ internal sealed class PresentMonFrameReader : IDisposable
 
     // Header names in the order they are tried, matched ignoring case.
     private static readonly string[] ProcessNameColumns = { "Application", "ProcessName" };
-    private static readonly string[] ProcessIdColumns = { "ProcessID" };
     private static readonly string[] FrameTimeColumns = { "MsBetweenPresents", "FrameTime" };
     private static readonly string[] GpuTimeColumns = { "MsGPUActive", "MsGPUBusy", "GPUBusy" };
     private static readonly string[] CpuBusyColumns = { "MsCPUBusy", "CPUBusy" };
@@ -169,9 +166,7 @@ internal sealed class PresentMonFrameReader : IDisposable
         string frameType = Text(fields, columns, FrameTypeColumns);
         _queue.Enqueue(new FrameData
         {
-            ReceivedUtc = DateTime.UtcNow,
             ProcessName = Text(fields, columns, ProcessNameColumns),
-            ProcessId = int.TryParse(Text(fields, columns, ProcessIdColumns), out int pid) ? pid : 0,
             FrameTimeMs = frameTime.Value,
             GpuTimeMs = Number(fields, columns, GpuTimeColumns),
             CpuBusyMs = Number(fields, columns, CpuBusyColumns),

@@ -115,8 +115,10 @@ public sealed partial class UltraHUDTracker
             _heldFps = 1000 / _recentFrames.AverageMs;
             WritePresentSensors(frames);
         }
-        else if (game.Length == 0)
+        else if (nowUtc - _lastFrameSeenUtc > FrameHoldTimeout)
         {
+            _heldFrameTimeMs = 0;
+            _heldFps = 0;
             WritePresentSensors(frames);
         }
         return (_heldFrameTimeMs, _heldFps, spike, peak);

@@ -31,8 +31,6 @@ public interface IVisitor
 
 public interface IComputer
 {
-    IList<IHardware> Hardware { get; }
-    void Accept(IVisitor visitor);
     void Traverse(IVisitor visitor);
 }
 
