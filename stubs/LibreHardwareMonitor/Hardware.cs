@@ -8,7 +8,7 @@ public enum HardwareType
     GpuNvidia,
     GpuAmd,
     GpuIntel,
-    Memory
+    Motherboard
 }
 
 public enum SensorType
@@ -31,8 +31,6 @@ public interface IVisitor
 
 public interface IComputer
 {
-    IList<IHardware> Hardware { get; }
-    void Accept(IVisitor visitor);
     void Traverse(IVisitor visitor);
 }
 
