@@ -14,8 +14,7 @@ public static class AccountService
 
     /// <summary>
     /// Fills Session from the cached file; without it, or with an unreadable one, the session
-    /// stays free. With validateWithBackend the cache would need the backend's confirmation, and
-    /// with no backend here it is not restored.
+    /// stays free. With validateWithBackend the cache is not restored.
     /// </summary>
     public static void RestoreSessionFromLocalCache(bool validateWithBackend)
     {

@@ -499,13 +499,7 @@ namespace UltraHUD
             var mouseMoveMenuItem = CreateMenuItem("Mouse move", () => PreviewMouseMoveToggle.IsChecked = !_mouseMoveEnabled);
             mouseMoveMenuItem.IsCheckable = true;
             mouseMoveMenuItem.IsChecked = _mouseMoveEnabled;
-            SetButtonMenu(ViewMenuButton,
-                mouseMoveMenuItem,
-                new Separator(),
-                CreateMenuItem("Zoom to fit", () => SetPreviewZoom(null)),
-                CreateMenuItem("Zoom in", () => SetPreviewZoom(_previewZoom * 1.25), "Ctrl+Wheel"),
-                CreateMenuItem("Zoom out", () => SetPreviewZoom(_previewZoom / 1.25), "Ctrl+Wheel"),
-                CreateMenuItem("Actual size", () => SetPreviewZoom(1.0))).IsOpen = true;
+            SetButtonMenu(ViewMenuButton, mouseMoveMenuItem).IsOpen = true;
         }
 
         private MenuItem? GetMouseMoveMenuItem()

@@ -3,7 +3,7 @@ using System.Windows;
 namespace UltraHUD;
 
 /// <summary>
-/// The window that shows a layout live. The builder only keeps a field of this type; nothing opens it.
+/// The window that shows a layout live.
 /// </summary>
 public class TemplateLayoutWindow : Window
 {

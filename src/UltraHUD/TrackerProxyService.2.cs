@@ -173,6 +173,8 @@ namespace UltraHUD
                     // The host is this same executable, started with a flag and the parent's PID.
                     // The process is launched outside the lock because waiting for readiness can
                     // take seconds.
+                    // A new host counts its state versions from 1 again.
+                    _appliedStateVersion = 0;
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = exePath,

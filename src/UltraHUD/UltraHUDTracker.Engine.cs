@@ -8,8 +8,8 @@ namespace UltraHUD;
 /// The sensor and frame engine that the tracker host runs: a timer samples the hardware and the
 /// PresentMon frames into Api and the graph histories. Its parts: this file (options, sampling,
 /// GPU choice, graphs), UltraHUDTracker.Hardware.cs (hardware, network, Logitech),
-/// UltraHUDTracker.Frames.cs (frames, the game, spikes), UltraHUDTracker.Recorder.cs (the log) and
-/// PresentMonFrameReader.cs.
+/// UltraHUDTracker.Frames.cs (frames, the game, spikes), UltraHUDTracker.Recorder.cs (the log),
+/// UltraHUDTracker.Render.cs (drawing the graphs) and PresentMonFrameReader.cs.
 /// </summary>
 public sealed partial class UltraHUDTracker
 {
@@ -18,7 +18,6 @@ public sealed partial class UltraHUDTracker
     private readonly object _sync = new();
     private readonly System.Threading.Timer _sampleTimer;
     private readonly System.Threading.Timer _sensorSnapshotTimer;
-    // Signalled while the newest frame-time sample holds a spike (see ProcessFrames).
     private readonly ManualResetEventSlim _pendingSpikeScreenshotReady = new();
     private readonly PresentMonFrameReader _frameReader = new();
     private readonly Computer _computer = new() { IsCpuEnabled = true, IsGpuEnabled = true, IsMotherboardEnabled = true };
@@ -94,7 +93,7 @@ public sealed partial class UltraHUDTracker
     }
 
     /// <summary>
-    /// The reader the PresentMon output goes through; tests feed it CSV lines.
+    /// The reader the PresentMon output goes through.
     /// </summary>
     internal PresentMonFrameReader FrameReader => _frameReader;
 

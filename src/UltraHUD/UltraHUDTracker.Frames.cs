@@ -103,11 +103,6 @@ public sealed partial class UltraHUDTracker
             WriteFrameRow(frame, ms, kind);
         }
 
-        if (spike != VisibleSpikeKind.None)
-            _pendingSpikeScreenshotReady.Set();
-        else
-            _pendingSpikeScreenshotReady.Reset();
-
         if (frames.Count > 0)
         {
             _lastFrameSeenUtc = nowUtc;

@@ -34,19 +34,22 @@ public sealed partial class UltraHUDTracker
     /// label (when <paramref name="benchmarkLabelFontSize"/> is above 0).
     /// <paramref name="setWidthFromParent"/> above 0 sizes the canvas to its parent's width less that
     /// many units. The children the caller adds itself are kept, and the graph's own elements are put
-    /// back after the caller has cleared the canvas. onScreenshot, folder, metadata and lineBrush are
-    /// not used: every caller passes null.
+    /// back after the caller has cleared the canvas. onScreenshot, folder and metadata are not used:
+    /// every caller passes null.
     /// </summary>
-    public static void RenderGraphSnapshotVector(Canvas canvas, MetricGraphSnapshot snapshot, Color color, Action<string>? onScreenshot = null, string? folder = null, object? metadata = null, double setWidthFromParent = 0, string style = "line", double benchmarkMarkerThickness = 0, Brush? benchmarkMarkerBrush = null, double benchmarkLabelFontSize = 0, Brush? lineBrush = null)
+    public static void RenderGraphSnapshotVector(Canvas canvas, MetricGraphSnapshot snapshot, Color color, Action<string>? onScreenshot = null, string? folder = null, object? metadata = null, double setWidthFromParent = 0, string style = "line", double benchmarkMarkerThickness = 0, Brush? benchmarkMarkerBrush = null, double benchmarkLabelFontSize = 0)
         => GraphRenderer.RenderVector(canvas, snapshot, color, setWidthFromParent, style, benchmarkMarkerThickness, benchmarkMarkerBrush, benchmarkLabelFontSize);
 
     /// <summary>
-    /// The WPF drawing behind the render methods. It keeps each canvas' state in
-    /// <see cref="GraphCanvasStates{TState}"/> and has no WPF-typed field, so it and UltraHUDTracker
-    /// load without the WPF assemblies.
+    /// The WPF drawing behind the render methods.
     /// </summary>
     private static class GraphRenderer
     {
+        // The drawing state of each canvas, one table per kind of state. The tables hold their
+        // canvases weakly, so a closed window's canvases are collected with their state.
+        private static readonly ConditionalWeakTable<Canvas, GraphCanvasState> BitmapStates = new();
+        private static readonly ConditionalWeakTable<Canvas, VectorGraphCanvasState> VectorStates = new();
+
         private const double VectorLineThickness = 1.5;
         private const double RangeLabelFontSize = 10;
         private const double LabelInset = 2;
@@ -57,7 +60,7 @@ public sealed partial class UltraHUDTracker
 
         public static void RenderBitmap(Canvas canvas, MetricGraphSnapshot snapshot, Color color, Brush? accentBrush, Brush? labelBrush, FontFamily? labelFontFamily, double labelFontSize, string graphStyle, double lineThickness, Brush? peakBrush, double peakThickness, Brush? lineBrush)
         {
-            var state = GraphCanvasStates<GraphCanvasState>.For(canvas);
+            var state = BitmapStates.GetOrCreateValue(canvas);
             AddMissing(canvas, state.ChartImage, state.MaxLabel, state.MinLabel);
 
             // The bitmap has one pixel per device pixel, so it stays sharp when Windows scales the display.
@@ -134,7 +137,7 @@ public sealed partial class UltraHUDTracker
 
         public static void RenderVector(Canvas canvas, MetricGraphSnapshot snapshot, Color color, double setWidthFromParent, string style, double markerThickness, Brush? markerBrush, double markerLabelFontSize)
         {
-            var state = GraphCanvasStates<VectorGraphCanvasState>.For(canvas);
+            var state = VectorStates.GetOrCreateValue(canvas);
             // A positive value is a horizontal inset: the canvas takes its parent's width less that
             // much (the callers' 16 leaves 8 on each side, as the canvas is centred). It settles when
             // the parent's width comes from other content or the window, as in MainWindow; a parent
@@ -265,32 +268,28 @@ public sealed partial class UltraHUDTracker
             SetVisible(true, maxLabel, minLabel);
         }
 
-        // The highlight lists hold UIElements, but the two helpers below name no WPF type in their
-        // constraints: a class with such a constraint can't even be loaded without WPF, and this one
-        // is nested in UltraHUDTracker.
-
         /// <summary>
         /// The element at <paramref name="index"/> of a highlight list, created when the list is
         /// shorter, and on the canvas.
         /// </summary>
-        private static T Slot<T>(List<T> elements, int index, Canvas canvas) where T : class, new()
+        private static T Slot<T>(List<T> elements, int index, Canvas canvas) where T : UIElement, new()
         {
             if (index == elements.Count)
                 elements.Add(new T());
 
-            var element = (UIElement)(object)elements[index];
+            var element = elements[index];
             element.IsHitTestVisible = false;
             AddMissing(canvas, element);
-            return elements[index];
+            return element;
         }
 
         /// <summary>
         /// Drops the highlight elements past <paramref name="count"/>, from the list and the canvas.
         /// </summary>
-        private static void KeepFirst<T>(List<T> elements, int count, Canvas canvas) where T : class
+        private static void KeepFirst<T>(List<T> elements, int count, Canvas canvas) where T : UIElement
         {
             for (var i = count; i < elements.Count; i++)
-                canvas.Children.Remove((UIElement)(object)elements[i]);
+                canvas.Children.Remove(elements[i]);
             if (elements.Count > count)
                 elements.RemoveRange(count, elements.Count - count);
         }
@@ -392,22 +391,3 @@ public sealed partial class UltraHUDTracker
     }
 }
 
-/// <summary>
-/// The drawing state of each canvas, one table per kind of state. The table holds its canvases
-/// weakly, so a closed window's canvases are collected with their state. A class of its own, as a
-/// type whose static fields name a WPF type can't be loaded without the WPF assemblies.
-/// </summary>
-internal static class GraphCanvasStates<TState> where TState : class, new()
-{
-    private static readonly ConditionalWeakTable<Canvas, TState> States = new();
-
-    public static TState For(Canvas canvas)
-    {
-        if (!States.TryGetValue(canvas, out var state))
-        {
-            state = new TState();
-            States.Add(canvas, state);
-        }
-        return state;
-    }
-}

@@ -1,4 +1,4 @@
-// Stand-in for Logitech G Hub's local websocket, written from LogitechBatteryService's calls.
+// Stand-in for Logitech G Hub's local websocket, as LogitechBatteryService calls it.
 // It serves ws://localhost:9010 with the subprotocol "json". Each text message is a request
 // { msgId, verb, path }; the answer echoes msgId, verb and path and, for a GET it knows, adds a
 // payload:

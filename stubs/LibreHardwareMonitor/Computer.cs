@@ -1,6 +1,8 @@
 // Stand-in for LibreHardwareMonitorLib (not served here): only the members UltraHUD calls.
 // This Computer lists this machine's CPU (load from /proc/stat, clock from /proc/cpuinfo, where
-// those files exist) and no other hardware. On Windows the real package takes its place.
+// those files exist) and no other hardware. The program builds against it on every system; on
+// Windows, with no /proc, it lists no hardware: CPU and GPU readings there need the
+// LibreHardwareMonitorLib package in its place.
 namespace LibreHardwareMonitor.Hardware;
 
 public class Computer : IComputer

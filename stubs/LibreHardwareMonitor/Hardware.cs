@@ -1,5 +1,6 @@
 // Stand-in for LibreHardwareMonitorLib (not served here): only the members UltraHUD calls.
-// On Windows the real package takes its place.
+// The program builds against it on every system; on Windows, with no /proc, it lists no
+// hardware: CPU and GPU readings there need the LibreHardwareMonitorLib package in its place.
 namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType

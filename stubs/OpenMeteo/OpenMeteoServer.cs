@@ -1,5 +1,5 @@
-// Stand-in for Open-Meteo's geocoding search and current forecast, written from WeatherService's
-// calls. It serves http://localhost:{port}/ (default 8089):
+// Stand-in for Open-Meteo's geocoding search and current forecast, as WeatherService calls them.
+// It serves http://localhost:{port}/ (default 8089):
 //   GET /v1/search?name=N&count=C     { results: [ { name, latitude, longitude, country_code } ] },
 //                                     the places whose name starts with N (any case), at most C
 //   GET /v1/forecast?latitude=..&longitude=..&current=f1,f2,..
