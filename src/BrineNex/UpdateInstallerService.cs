@@ -24,6 +24,11 @@ public sealed class UpdateInstallerService
             ? manifest.PackageUrl
             : manifest.DownloadUrl;
 
+        // The package comes over HTTPS, as the manifest does; the manifest carries no hash or
+        // signature to check the archive against.
+        if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out Uri? packageUri) || packageUri.Scheme != Uri.UriSchemeHttps)
+            throw new InvalidOperationException("The update package must be downloaded over HTTPS.");
+
         AppStoragePaths.EnsureAll();
         string safeVersion = SanitizeFileToken(manifest.Version);
         string zipPath = Path.Combine(AppStoragePaths.UpdatesDirectory, $"BrineNex_update_{safeVersion}.zip");
@@ -54,7 +59,8 @@ public sealed class UpdateInstallerService
             currentExePath,
             scriptPath);
 
-        await File.WriteAllTextAsync(scriptPath, script, Encoding.ASCII);
+        // UTF-8, which the script's chcp 65001 tells cmd to read, keeps non-ASCII paths intact.
+        await File.WriteAllTextAsync(scriptPath, script, new UTF8Encoding(false));
 
         var startInfo = new ProcessStartInfo
         {
@@ -87,6 +93,7 @@ public sealed class UpdateInstallerService
         string scriptPathEscaped = Escape(scriptPath);
 
         return $@"@echo off
+chcp 65001 >nul
 setlocal
 set ""TARGET_PID={pid}""
 set ""APP_DIR={appDirectoryEscaped}""

@@ -186,10 +186,10 @@ namespace UltraHUD
         }
 
         /// <summary>
-        /// Any load failure silently falls back to the default template, while the caller keeps the
-        /// original path.
+        /// A file that can't be read is reported and left alone: the default template opens as a
+        /// new unsaved layout, so a save can't overwrite that file.
         /// </summary>
-        private static LayoutTemplateDefinition LoadTemplateSafe(string? path)
+        private LayoutTemplateDefinition LoadTemplateSafe(string? path)
         {
             try
             {
@@ -198,8 +198,10 @@ namespace UltraHUD
                     return LayoutTemplateStore.Load(path);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Open layout", MessageBoxButton.OK, MessageBoxImage.Warning);
+                _currentTemplatePath = "";
             }
 
             return LayoutTemplateDefinition.CreateDefault();

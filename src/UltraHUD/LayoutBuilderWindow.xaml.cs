@@ -167,6 +167,8 @@ namespace UltraHUD
             }
 
             SyncTrackedSelectionFromList();
+            // The list's SelectedItem is its first selected widget; the asked-for primary stays.
+            _selectedWidgetId = primaryWidget?.Id ?? _selectedWidgetId;
             // The editor panel loads a widget only when exactly one is selected; otherwise it is
             // cleared with null.
             LoadSelectedWidget(widgetList.Count == 1 ? primaryWidget : null);

@@ -40,7 +40,7 @@ public partial class LogitechBatteryService
                 await SendAsync(new { msgId = "", verb = "SUBSCRIBE", path = "/battery/state/changed" });
                 await LoadDevicesAsync();
                 // Not awaited, so the poll runs beside the receive loop. It stops by itself once
-                // the socket leaves the Open state, and each reconnect starts a fresh one.
+                // its socket leaves the Open state or a reconnect replaces it with a fresh one.
                 _ = PollBatteryLoop();
                 await ReceiveLoop();
             }

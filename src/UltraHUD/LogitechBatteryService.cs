@@ -58,9 +58,12 @@ public partial class LogitechBatteryService
 
     private async Task PollBatteryLoop()
     {
+        // The loop keeps to the socket it was started on and ends once a reconnect replaces it.
+        var ws = _ws;
         while (
-            _ws != null
-            && _ws.State == WebSocketState.Open
+            ws != null
+            && ws == _ws
+            && ws.State == WebSocketState.Open
         )
         {
             try

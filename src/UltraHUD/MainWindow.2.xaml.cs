@@ -210,7 +210,7 @@ namespace UltraHUD
             if (primary is null)
                 return;
 
-            Rectangle workingArea = primary.WorkingArea;
+            WpfRect workingArea = ToDeviceIndependent(primary.WorkingArea);
 
             WindowStartupLocation = WindowStartupLocation.Manual;
             // Falls back to 20 px inside the primary working area; with no primary screen the
@@ -219,12 +219,22 @@ namespace UltraHUD
             Top = workingArea.Top + 20;
         }
 
-        private static bool IsRectVisibleOnAnyScreen(WpfRect rect)
+        /// <summary>
+        /// Screen gives its working area in physical pixels, the window's Left and Top are
+        /// device-independent units: the area is scaled by the window's DPI.
+        /// </summary>
+        private WpfRect ToDeviceIndependent(Rectangle wa)
+        {
+            DpiScale dpi = VisualTreeHelper.GetDpi(this);
+            return new WpfRect(wa.Left / dpi.DpiScaleX, wa.Top / dpi.DpiScaleY, wa.Width / dpi.DpiScaleX, wa.Height / dpi.DpiScaleY);
+        }
+
+        private bool IsRectVisibleOnAnyScreen(WpfRect rect)
         {
             foreach (FormsScreen screen in FormsScreen.AllScreens)
             {
                 Rectangle wa = screen.WorkingArea;
-                WpfRect monitorRect = new WpfRect(wa.Left, wa.Top, wa.Width, wa.Height);
+                WpfRect monitorRect = ToDeviceIndependent(wa);
 
                 WpfRect intersection = WpfRect.Intersect(rect, monitorRect);
 
@@ -279,8 +289,9 @@ namespace UltraHUD
 
             WpfPoint center = new WpfPoint(winLeft + ActualWidth / 2.0, winTop + ActualHeight / 2.0);
             // The screen holding the window centre decides which working area to snap against.
-            FormsScreen screen = FormsScreen.FromPoint(new Point((int)center.X, (int)center.Y));
-            Rectangle wa = screen.WorkingArea;
+            DpiScale dpi = VisualTreeHelper.GetDpi(this);
+            FormsScreen screen = FormsScreen.FromPoint(new Point((int)(center.X * dpi.DpiScaleX), (int)(center.Y * dpi.DpiScaleY)));
+            WpfRect wa = ToDeviceIndependent(screen.WorkingArea);
 
             if (Math.Abs(winLeft - wa.Left) <= SnapDistance)
                 Left = wa.Left;

@@ -14,6 +14,8 @@ public static class MobileModeService
     private const int DefaultPort = 38765;
     private const int MaxPortAttempts = 12;
     private const int MaxRequestBodyLength = 1024;
+    private const int MaxPinAttempts = 5;
+    private static readonly object PinAttemptLock = new();
 
     private static bool _isRunning;
     private static TcpListener? _listener;
@@ -23,6 +25,7 @@ public static class MobileModeService
     private static string? _localUrl;
     private static string? _activePin;
     private static string? _authToken;
+    private static int _failedPinAttempts;
 
     public static bool IsRunning => _isRunning;
     public static string? CurrentUrl => _localUrl;
@@ -44,6 +47,7 @@ public static class MobileModeService
             _serverCancellation = new CancellationTokenSource();
             _serverTask = Task.Run(() => RunServerLoopAsync(_serverCancellation.Token));
 
+            _failedPinAttempts = 0;
             _activePin = GeneratePin();
             _authToken = Guid.NewGuid().ToString("N");
             _localUrl = BuildMobileUrl(port);
@@ -235,7 +239,17 @@ public static class MobileModeService
                 return false;
 
             var submittedPin = pinElement.GetString()?.Trim() ?? "";
-            return string.Equals(submittedPin, _activePin, StringComparison.Ordinal);
+            // After MaxPinAttempts wrong PINs the PIN is spent: no PIN unlocks until the server is
+            // started again, with a new PIN.
+            lock (PinAttemptLock)
+            {
+                if (_failedPinAttempts >= MaxPinAttempts)
+                    return false;
+                if (string.Equals(submittedPin, _activePin, StringComparison.Ordinal))
+                    return true;
+                _failedPinAttempts++;
+                return false;
+            }
         }
         catch
         {
@@ -396,7 +410,7 @@ public static class MobileModeService
             var candidate = startingPort + offset;
             try
             {
-                using var probe = new TcpListener(IPAddress.Loopback, candidate);
+                using var probe = new TcpListener(IPAddress.Any, candidate);
                 probe.Start();
                 probe.Stop();
                 return candidate;
@@ -622,7 +636,7 @@ public static class MobileModeService
     function setAuthorizedState(isAuthorized) {
       document.getElementById("authPanel").classList.toggle("hidden", isAuthorized);
       document.getElementById("dashboard").classList.toggle("hidden", !isAuthorized);
-      if (!isAuthorized) {
+      if (isAuthorized) {
         document.getElementById("authError").textContent = "";
       }
     }

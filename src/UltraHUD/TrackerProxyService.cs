@@ -145,9 +145,16 @@ public sealed partial class TrackerProxyService : ITrackerService, IDisposable
         // Keys are trimmed and matched ignoring case. An unknown key yields a new empty snapshot
         // on each call.
         var normalized = (graphType ?? "").Trim();
-        return _graphs.TryGetValue(normalized, out var snapshot)
-            ? snapshot
-            : new UltraHUDTracker.MetricGraphSnapshot();
+        if (!_graphs.TryGetValue(normalized, out var snapshot))
+            return new UltraHUDTracker.MetricGraphSnapshot();
+        if (startAtZero || snapshot.Data.Length == 0)
+            return snapshot;
+
+        // The host sends its graphs anchored at zero; without the anchor the range starts at the
+        // lowest sample, as in the engine's own snapshot.
+        var min = snapshot.Data.Min();
+        var max = snapshot.Data.Max();
+        return snapshot with { Min = min, Max = max > min ? max : min + 1 };
     }
 
     public void RenderFtGraph(Canvas canvas, Brush? accentBrush = null, Brush? labelBrush = null, FontFamily? labelFontFamily = null, double labelFontSize = 16, bool startAtZero = true, string graphStyle = "line", double lineThickness = 1.5, Brush? peakBrush = null, double peakThickness = 0, Brush? lineBrush = null)

@@ -39,7 +39,7 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         public System.Windows.Controls.TextBlock MinLabel { get; } = new System.Windows.Controls.TextBlock();
     }
 
-    public sealed class MetricGraphSnapshot
+    public sealed record MetricGraphSnapshot
     {
         public double Min { get; init; }
         public double Max { get; init; }

@@ -17,6 +17,12 @@ public sealed class UpdateInstallerService
         }
 
         var packageUrl = !string.IsNullOrWhiteSpace(manifest.PackageUrl) ? manifest.PackageUrl : manifest.DownloadUrl;
+        // The package comes over HTTPS, as the manifest does; the manifest carries no hash or
+        // signature to check the archive against.
+        if (!Uri.TryCreate(packageUrl, UriKind.Absolute, out var packageUri) || packageUri.Scheme != Uri.UriSchemeHttps)
+        {
+            throw new InvalidOperationException("The update package must be downloaded over HTTPS.");
+        }
 
         AppStoragePaths.EnsureAll();
         var versionToken = SanitizeFileToken(manifest.Version);
@@ -38,7 +44,8 @@ public sealed class UpdateInstallerService
         var currentPid = Environment.ProcessId;
         var script = BuildApplyScript(currentPid, appDirectory, extractDirectory, zipPath, currentExePath, scriptPath);
 
-        await File.WriteAllTextAsync(scriptPath, script, Encoding.ASCII);
+        // UTF-8, which the script's chcp 65001 tells cmd to read, keeps non-ASCII paths intact.
+        await File.WriteAllTextAsync(scriptPath, script, new UTF8Encoding(false));
         Process.Start(new ProcessStartInfo
         {
             FileName = "cmd.exe",
@@ -62,6 +69,7 @@ public sealed class UpdateInstallerService
         var scriptPathClean = EscapeCmdPath(scriptPath);
 
         return $@"@echo off
+chcp 65001 >nul
 setlocal
 set ""TARGET_PID={pidText}""
 set ""APP_DIR={appDirClean}""
