@@ -507,7 +507,7 @@ namespace UltraHUD
             return ViewMenuButton.ContextMenu?.Items.OfType<MenuItem>().FirstOrDefault(item => item.IsCheckable);
         }
 
-        private void EnableMouseMoveCheckBox_Changed(object sender, RoutedEventArgs e)
+        private void PreviewMouseMoveToggle_Changed(object sender, RoutedEventArgs e)
         {
             _mouseMoveEnabled = PreviewMouseMoveToggle.IsChecked == true;
             if (GetMouseMoveMenuItem() is MenuItem mouseMoveMenuItem)

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Window = System.Windows.Window;
 
 namespace UltraHUD;
 
@@ -9,17 +8,9 @@ public partial class LayoutBuilderWindow : Window
 {
     protected override void OnInitialized(EventArgs e)
     {
-        // The base call runs first so XAML-declared named elements exist before handlers are
-        // attached to them; without it the fields used below could be unset.
         base.OnInitialized(e);
-        // Handlers are attached once here; calling ConnectLayoutEvents again would subscribe every
-        // handler a second time and each event would fire it twice.
         ConnectLayoutEvents();
     }
-
-    // ─────────────────────────────────────────────────────────────────────
-    //  Layout event wiring
-    // ─────────────────────────────────────────────────────────────────────
 
     private void ConnectLayoutEvents()
     {
@@ -39,10 +30,8 @@ public partial class LayoutBuilderWindow : Window
         WidgetListBox.Drop += WidgetListBox_Drop;
         WidgetListBox.SelectionChanged += WidgetListBox_SelectionChanged;
 
-        // Checked and Unchecked are separate events, so both must be wired for the toggle to be
-        // seen in either direction; the same applies to every CheckBox below.
-        PreviewMouseMoveToggle.Checked += EnableMouseMoveCheckBox_Changed;
-        PreviewMouseMoveToggle.Unchecked += EnableMouseMoveCheckBox_Changed;
+        PreviewMouseMoveToggle.Checked += PreviewMouseMoveToggle_Changed;
+        PreviewMouseMoveToggle.Unchecked += PreviewMouseMoveToggle_Changed;
 
         PreviewZoomComboBox.SelectionChanged += PreviewZoomComboBox_SelectionChanged;
 

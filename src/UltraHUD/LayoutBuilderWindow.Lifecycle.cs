@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -50,7 +51,7 @@ namespace UltraHUD
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     ex.ToString(),
                     "Layout Builder Load Error",
                     MessageBoxButton.OK,
@@ -92,7 +93,7 @@ namespace UltraHUD
             // after the template and path reflect what is on disk, or the title marker and the
             // save prompt will be wrong.
             _lastSavedTemplatePath = NormalizeTemplatePathForComparison(_currentTemplatePath);
-            _lastSavedTemplateJson = System.Text.Json.JsonSerializer.Serialize(_template, SnapshotJsonOptions);
+            _lastSavedTemplateJson = JsonSerializer.Serialize(_template, SnapshotJsonOptions);
             _hasUnsavedChanges = false;
             UpdateWindowTitle();
         }
@@ -103,7 +104,7 @@ namespace UltraHUD
                 return true;
 
             string layoutLabel = GetCurrentLayoutLabel();
-            MessageBoxResult result = System.Windows.MessageBox.Show(
+            MessageBoxResult result = MessageBox.Show(
                 this,
                 $"Save changes to '{layoutLabel}' {actionDescription}?",
                 "Unsaved layout changes",
@@ -149,7 +150,7 @@ namespace UltraHUD
                 string safeFileName = MakeSafeFileName(requestedName);
                 if (string.IsNullOrWhiteSpace(safeFileName))
                 {
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         this,
                         "Please enter a valid layout name.",
                         "Save layout as",
@@ -177,7 +178,7 @@ namespace UltraHUD
 
                 if (!shouldSkipExistingCheck && System.IO.File.Exists(destinationPath))
                 {
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         this,
                         $"A layout named '{safeFileName}' already exists.",
                         "Save layout as",

@@ -81,8 +81,6 @@ namespace UltraHUD
 
         public bool OpenTemplatePath(string? templatePath, bool promptToSave = true)
         {
-            // A null path becomes empty before normalizing, so it fails the existence check
-            // instead of throwing.
             var normalizedPath = LayoutTemplateStore.NormalizePath(templatePath ?? "");
             if (string.IsNullOrWhiteSpace(normalizedPath) || !File.Exists(normalizedPath))
             {

@@ -32,8 +32,7 @@ namespace UltraHUD
                     last.SelectedWidgetIds.SequenceEqual(snapshot.SelectedWidgetIds, StringComparer.Ordinal)) return;
             }
             _undoHistory.Add(snapshot);
-            // The oldest entry is dropped once the cap is passed. With a cap of N, the (N+1)th
-            // push evicts the first entry.
+            // The oldest entry is dropped once the cap is passed.
             if (_undoHistory.Count > MaxUndoSteps) _undoHistory.RemoveAt(0);
             _hasUnsavedChanges = true;
             UpdateWindowTitle();
@@ -209,8 +208,8 @@ namespace UltraHUD
         {
             _selectedWidgetIds.Clear();
 
-            // This catch covers the same Single-mode exception; the SelectedItem fallback below
-            // still records one id.
+            // If reading SelectedItems throws, the SelectedItem fallback below still records one
+            // id.
             try
             {
                 foreach (var widget in WidgetListBox.SelectedItems.OfType<LayoutWidgetDefinition>())
@@ -314,10 +313,10 @@ namespace UltraHUD
         private void UpdateSelectedWidgetPanelVisibility()
         {
             // Take(2) is enough to tell "exactly one" from "none" or "several".
-            var selected = GetSelectedWidgets().Take(2).Count();
+            var selectedCount = GetSelectedWidgets().Take(2).Count();
             if (SelectedWidgetContent != null)
             {
-                SelectedWidgetContent.Visibility = selected == 1 ? Visibility.Visible : Visibility.Collapsed;
+                SelectedWidgetContent.Visibility = selectedCount == 1 ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
