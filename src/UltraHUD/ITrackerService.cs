@@ -5,9 +5,6 @@ using System.Windows.Media;
 
 namespace UltraHUD
 {
-    /// <summary>
-    /// Inherits IDisposable, so whoever creates an implementation is responsible for disposing it.
-    /// </summary>
     public partial interface ITrackerService : IDisposable
     {
         SensorState Api { get; }

@@ -109,14 +109,12 @@ namespace UltraHUD
             // left of its sample.
             double scrollFraction = Math.Clamp(snapshot.ScrollFraction, 0, 0.98);
             // Maps the sample index to canvas x across width-1, shifted left by the scroll
-            // fraction. Example: 100 samples, index 99, scroll 0.5, width 300 gives (98.5/99)*299
-            // ≈ 297.5.
+            // fraction.
             double x = ((peakIndex - scrollFraction) / Math.Max(1, snapshot.Data.Length - 1f)) * (width - 1f);
-            double plotH = height;
             // Fill is clamped to 0..1, so a peak outside Min..Max is pinned to the bottom or top
             // edge.
             double fill = Math.Clamp((peakValue - min) / range, 0, 1);
-            double y = (1 - fill) * (plotH - 1f);
+            double y = (1 - fill) * (height - 1f);
 
             // Any non-finite coordinate hides the marker rather than placing elements at NaN or
             // infinity.
@@ -185,8 +183,7 @@ namespace UltraHUD
         private int GetGraphRefreshIntervalMs()
         {
             int trackerIntervalMs = Math.Clamp(_tracker.CurrentIntervalMs, 50, 1000);
-            // Tracker interval clamped to 50–1000 ms and then capped at 100. Example: 500 gives
-            // 100; 60 gives 60.
+            // Tracker interval clamped to 50–1000 ms and then capped at 100.
             return Math.Min(100, trackerIntervalMs);
         }
 
@@ -233,8 +230,7 @@ namespace UltraHUD
         {
             foreach (FormsScreen screen in FormsScreen.AllScreens)
             {
-                Rectangle wa = screen.WorkingArea;
-                WpfRect monitorRect = ToDeviceIndependent(wa);
+                WpfRect monitorRect = ToDeviceIndependent(screen.WorkingArea);
 
                 WpfRect intersection = WpfRect.Intersect(rect, monitorRect);
 

@@ -156,8 +156,7 @@ namespace UltraHUD
             {
                 var ftSnapshot = _tracker.GetGraphSnapshot("ft", startAtZero: true);
                 // The spike target is game spikes plus system spikes, with a missing reading
-                // counted as 0 and a negative sum floored at 0 before truncating. Example: 2.0 +
-                // 1.7 = 3.7 gives 3.
+                // counted as 0 and a negative sum floored at 0 before truncating.
                 var ftPeakTarget = (int)Math.Max(0d, (_tracker.Api["present.gamespikes"]?.Value ?? 0d) + (_tracker.Api["present.sysspikes"]?.Value ?? 0d));
                 var localFtSnapshot = BuildLocalFtMarkerSnapshot(ftSnapshot, ftPeakTarget);
                 UltraHUDTracker.RenderGraphSnapshotVector(

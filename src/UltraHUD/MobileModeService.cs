@@ -98,8 +98,7 @@ public static class MobileModeService
             TcpClient? client = null;
             try
             {
-                var tcpClient = await _listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
-                client = tcpClient;
+                client = await _listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
                 _ = Task.Run(() => HandleClientAsync(client, cancellationToken), cancellationToken);
             }
             catch (OperationCanceledException)
@@ -372,7 +371,7 @@ public static class MobileModeService
                 .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
                 .Select(address => address.Address)
                 .Where(address =>
-                    address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork &&
+                    address.AddressFamily == AddressFamily.InterNetwork &&
                     !IPAddress.IsLoopback(address))
                 .Select(address => address.ToString())
                 .OrderByDescending(IsPrivateIPv4Address)

@@ -59,7 +59,7 @@ namespace UltraHUD
                         if (wasRunning)
                             _tracker.Stop();
 
-                        _tracker!.SetInterval(intervalMs);
+                        _tracker.SetInterval(intervalMs);
 
                         if (wasRunning)
                             _tracker.Start();

@@ -89,8 +89,7 @@ namespace UltraHUD
 
         private void UpdatePollTimerInterval(int intervalMs)
         {
-            int effective = GetEffectivePollIntervalMs(intervalMs);
-            TimeSpan interval = TimeSpan.FromMilliseconds(effective);
+            TimeSpan interval = TimeSpan.FromMilliseconds(GetEffectivePollIntervalMs(intervalMs));
             _pollTimer.Change(interval, interval);
         }
 

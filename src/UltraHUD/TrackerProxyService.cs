@@ -22,7 +22,7 @@ public sealed partial class TrackerProxyService : ITrackerService, IDisposable
     /// <summary>
     /// Fixed loopback port that the tracker host must also listen on.
     /// </summary>
-    private static readonly Uri BaseUri = new($"http://127.0.0.1:{38771}/");
+    private static readonly Uri BaseUri = new($"http://127.0.0.1:{TrackerHostProcess.Port}/");
     private static readonly object HostStartSync = new();
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -314,7 +314,7 @@ public sealed partial class TrackerProxyService : ITrackerService, IDisposable
         if (utc == DateTime.MinValue)
             return "n/a";
 
-        // Negative ages from clock changes show as 0. For example, 250.4 ms prints "250 ms ago".
+        // Negative ages from clock changes show as 0.
         var ageMs = Math.Max(0, (DateTime.UtcNow - utc).TotalMilliseconds);
         return $"{ageMs:0} ms ago";
     }
