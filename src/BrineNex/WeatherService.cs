@@ -58,9 +58,9 @@ public sealed class WeatherService : IDisposable
             }
 
             var age = DateTimeOffset.UtcNow - snapshot.LastUpdatedUtc;
-            var expectedAge = string.IsNullOrWhiteSpace(snapshot.ErrorMessage) ? RefreshInterval : ErrorRetryInterval;
+            var maxAge = string.IsNullOrWhiteSpace(snapshot.ErrorMessage) ? RefreshInterval : ErrorRetryInterval;
             shouldRefresh = !snapshot.IsLoading &&
-                            (snapshot.LastUpdatedUtc == DateTimeOffset.MinValue || age >= expectedAge);
+                            (snapshot.LastUpdatedUtc == DateTimeOffset.MinValue || age >= maxAge);
 
             if (shouldRefresh)
                 snapshot.IsLoading = true;

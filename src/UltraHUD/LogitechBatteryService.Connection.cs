@@ -97,8 +97,7 @@ public partial class LogitechBatteryService
                 ms.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
 
-            string json = Encoding.UTF8.GetString(ms.ToArray());
-            HandleMessage(json);
+            HandleMessage(Encoding.UTF8.GetString(ms.ToArray()));
         }
     }
 

@@ -53,7 +53,7 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         public string AggregationHint { get; init; } = "";
     }
 
-    [System.Runtime.InteropServices.StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct RECT { public int Left, Top, Right, Bottom; }
 
     private enum VisibleSpikeKind : byte
@@ -63,7 +63,6 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         System = 2
     }
 
-    [System.Runtime.InteropServices.StructLayout(LayoutKind.Auto)]
     private struct SpikeState
     {
         public VisibleSpikeKind currentKind;
@@ -156,7 +155,7 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         public DateTime Timestamp;
     }
 
-    internal static string FormatThroughput(double bps) => $"{bps / 1_000_000.0:0.000} MB/s";
+    internal static string FormatThroughput(double bytesPerSecond) => $"{bytesPerSecond / 1_000_000.0:0.000} MB/s";
 
     private sealed class VisibleSpikeSummary
     {
@@ -165,7 +164,7 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
         public int SystemSpikeCount { get; init; }
         public string SystemHistoryText { get; init; } = "—";
     }
-    private static Int32? GetRamConfiguredMtPerWmi()
+    private static int? GetRamConfiguredMtPerWmi()
     {
         try
         {
@@ -196,7 +195,7 @@ public sealed partial class UltraHUDTracker : ITrackerService, IDisposable
 
 internal static class WinMem
 {
-    [System.Runtime.InteropServices.StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     private struct MEMORYSTATUSEX
     {
         public uint dwLength;
@@ -210,7 +209,7 @@ internal static class WinMem
         public ulong ullAvailExtendedVirtual;
     }
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+    [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
 
     public static (double usedGb, double totalGb, int loadPct) GetPhysicalRam()

@@ -41,8 +41,7 @@ public sealed class UpdateInstallerService
 
         var currentExePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "UltraHUD.exe");
         var appDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var currentPid = Environment.ProcessId;
-        var script = BuildApplyScript(currentPid, appDirectory, extractDirectory, zipPath, currentExePath, scriptPath);
+        var script = BuildApplyScript(Environment.ProcessId, appDirectory, extractDirectory, zipPath, currentExePath, scriptPath);
 
         // UTF-8, which the script's chcp 65001 tells cmd to read, keeps non-ASCII paths intact.
         await File.WriteAllTextAsync(scriptPath, script, new UTF8Encoding(false));
