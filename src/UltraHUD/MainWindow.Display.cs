@@ -52,7 +52,7 @@ namespace UltraHUD
             bool shouldRefreshPanel = now - _lastPanelRefreshUtc >= fullRefreshInterval;
 
             // Panelen (sensorlistan) ska respektera valt intervall, men graferna
-            // ska alltid hålla sig i lockstep med TrackerService.Updated.
+            // ska alltid hålla sig i lockstep med ITrackerService.Updated.
             if (shouldRefreshPanel)
             {
                 // A full refresh also redraws the graphs when premium, so the separate graph
