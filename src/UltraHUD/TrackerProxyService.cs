@@ -152,9 +152,8 @@ public sealed partial class TrackerProxyService : ITrackerService, IDisposable
 
         // The host sends its graphs anchored at zero; without the anchor the range starts at the
         // lowest sample, as in the engine's own snapshot.
-        var min = snapshot.Data.Min();
-        var max = snapshot.Data.Max();
-        return snapshot with { Min = min, Max = max > min ? max : min + 1 };
+        var (min, max) = UltraHUDTracker.GraphRange(snapshot.Data, startAtZero: false);
+        return snapshot with { Min = min, Max = max };
     }
 
     public void RenderFtGraph(Canvas canvas, Brush? accentBrush = null, Brush? labelBrush = null, FontFamily? labelFontFamily = null, double labelFontSize = 16, bool startAtZero = true, string graphStyle = "line", double lineThickness = 1.5, Brush? peakBrush = null, double peakThickness = 0, Brush? lineBrush = null)

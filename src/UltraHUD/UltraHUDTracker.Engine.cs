@@ -223,6 +223,17 @@ public sealed partial class UltraHUDTracker
         }
     }
 
+    /// <summary>
+    /// The range a graph is drawn in: from zero, or from the lowest sample, to the highest sample,
+    /// and at least one unit wide.
+    /// </summary>
+    internal static (double Min, double Max) GraphRange(double[] data, bool startAtZero)
+    {
+        double min = startAtZero || data.Length == 0 ? 0 : data.Min();
+        double max = data.Length == 0 ? 0 : data.Max();
+        return (min, max > min ? max : min + 1);
+    }
+
     public MetricGraphSnapshot GetGraphSnapshot(string graphType, bool startAtZero = true)
     {
         lock (_sync)
@@ -232,10 +243,7 @@ public sealed partial class UltraHUDTracker
 
             var samples = graph.Samples.ToArray();
             var data = samples.Select(sample => sample.Value).ToArray();
-            double min = startAtZero || data.Length == 0 ? 0 : data.Min();
-            double max = data.Length == 0 ? 0 : data.Max();
-            if (max <= min)
-                max = min + 1;
+            var (min, max) = GraphRange(data, startAtZero);
 
             return new MetricGraphSnapshot
             {
